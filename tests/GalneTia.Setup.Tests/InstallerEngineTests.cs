@@ -23,11 +23,7 @@ namespace GalneTia.Setup.Tests
         {
             foreach (int year in new[] { 2020, 2024, 2025 })
             {
-                string folder = RevitDetectorTests.AddinFolder(year);
-                if (Directory.Exists(folder))
-                {
-                    Directory.Delete(folder, true);
-                }
+                RevitDetectorTests.DeleteAddinFolder(year);
             }
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\GalneTia", false);
         }

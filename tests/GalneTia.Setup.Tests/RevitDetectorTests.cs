@@ -21,6 +21,26 @@ namespace GalneTia.Setup.Tests
                 "Autodesk", "Revit", "Addins", year.ToString());
         }
 
+        /// <summary>
+        /// Deletes the year's add-in folder, then its Addins, Revit and Autodesk parents once empty.
+        /// </summary>
+        internal static void DeleteAddinFolder(int year)
+        {
+            var dir = new DirectoryInfo(AddinFolder(year));
+            if (dir.Exists)
+            {
+                dir.Delete(true);
+            }
+            for (int i = 0; i < 3; i++)
+            {
+                dir = dir.Parent;
+                if (dir.Exists && !dir.EnumerateFileSystemInfos().Any())
+                {
+                    dir.Delete();
+                }
+            }
+        }
+
         [Fact]
         public void NoRevitListsEveryYearAndTicksTheDefaults()
         {
@@ -37,14 +57,13 @@ namespace GalneTia.Setup.Tests
         public void RevitFoundThroughRegistryAndAddinFolderIsInstalledAndTicked()
         {
             string regPath = @"SOFTWARE\Autodesk\Revit\2021";
-            string addinFolder = AddinFolder(2026);
             try
             {
                 using (var key = Registry.LocalMachine.CreateSubKey(regPath))
                 {
                     key.SetValue("InstallationLocation", @"C:\Program Files\Autodesk\Revit 2021\");
                 }
-                Directory.CreateDirectory(addinFolder);
+                Directory.CreateDirectory(AddinFolder(2026));
 
                 var versions = RevitDetector.DetectInstalledVersions();
 
@@ -55,7 +74,18 @@ namespace GalneTia.Setup.Tests
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(regPath, false);
-                Directory.Delete(addinFolder, true);
+                foreach (string parent in new[] { @"SOFTWARE\Autodesk\Revit", @"SOFTWARE\Autodesk" })
+                {
+                    using (var key = Registry.LocalMachine.OpenSubKey(parent))
+                    {
+                        if (key == null || key.SubKeyCount > 0 || key.ValueCount > 0)
+                        {
+                            break;
+                        }
+                    }
+                    Registry.LocalMachine.DeleteSubKey(parent);
+                }
+                DeleteAddinFolder(2026);
             }
         }
     }
