@@ -15,14 +15,15 @@ namespace GalneTia.Setup
         private static extern bool SetDllDirectory(string lpPathName);
 
         /// <summary>
-        /// Copies the embedded GalneTia.Shield.dll to a fixed temp folder and adds that folder to
-        /// the native DLL search path. Any failure is swallowed, so startup continues without it.
+        /// Copies the embedded GalneTia.Shield.dll to a new temp folder of random name and adds
+        /// that folder to the native DLL search path. Any failure is swallowed, so startup
+        /// continues without it.
         /// </summary>
         private static void InitializeShield()
         {
             try
             {
-                string tempDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "GalneTia_Shield");
+                string tempDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "GalneTia_Shield_" + System.IO.Path.GetRandomFileName().Replace(".", ""));
                 System.IO.Directory.CreateDirectory(tempDir);
                 string tempDll = System.IO.Path.Combine(tempDir, "GalneTia.Shield.dll");
 
@@ -38,8 +39,8 @@ namespace GalneTia.Setup
                         // A single Read call is trusted to fill the whole buffer; the return count
                         // is not checked.
                         stream.Read(bytes, 0, bytes.Length);
-                        // Overwrites any copy left by an earlier run, so the file on disk always
-                        // matches the embedded resource.
+                        // The folder is this run's own, so no copy or library left by another
+                        // process lies beside the file on disk.
                         System.IO.File.WriteAllBytes(tempDll, bytes);
                         
                         // Add temp directory to DLL search path

@@ -39,11 +39,13 @@ namespace GalneTia.Setup.Services
                             if (!p.WaitForExit(3000))
                             {
                                 p.Kill();
+                                p.WaitForExit();
                             }
                         }
                         else
                         {
                             p.Kill();
+                            p.WaitForExit();
                         }
                     }
                     catch { }
